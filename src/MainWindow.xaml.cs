@@ -1285,6 +1285,7 @@ namespace NotaryRecorder
             };
             _progressWindow.SetTitle(title);
             _progressWindow.SetMessage(message);
+            _progressWindow.CancelRequested += (s, e) => _processingCts?.Cancel();
             _progressWindow.Show();
         }
 
