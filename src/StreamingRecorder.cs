@@ -47,6 +47,9 @@ namespace NotaryRecorder
             string micName;
             try
             {
+                // The WinRT device API exists on Windows only; elsewhere it cannot name the devices.
+                if (!OperatingSystem.IsWindows())
+                    throw new PlatformNotSupportedException("Windows.Devices.Enumeration");
                 cameraName = (await DeviceInformation.CreateFromIdAsync(cameraId).AsTask(token)).Name;
                 micName = (await DeviceInformation.CreateFromIdAsync(micId).AsTask(token)).Name;
             }
