@@ -8,18 +8,17 @@ namespace NotaryRecorder.Tests;
 
 public class AppSettingsTests
 {
-    internal const string SettingsPath = @"Software\rahkarnotary\NotaryRecorder";
+    private const string SettingsPath = @"Software\rahkarnotary\NotaryRecorder";
     private const string CounterPath1 = @"Software\Fendebex\NotaryRecorder\Counter";
     private const string CounterPath2 = @"Software\Fendebex\MediaCounter";
 
     public AppSettingsTests() => Registry.CurrentUser.DeleteSubKeyTree("Software", false);
 
-    private static AppSettings SaveCount(int count)
+    private static void SaveCount(int count)
     {
         var settings = AppSettings.Load();
         settings.RecordCount = count;
         settings.Save();
-        return settings;
     }
 
     [Fact]
