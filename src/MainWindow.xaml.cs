@@ -153,20 +153,20 @@ namespace NotaryRecorder
         }
 
         /// <summary>
-        /// Treats the machine as low-end if any one of three checks hits: the PROCESSOR_IDENTIFIER
-        /// variable contains one of the listed markers, there are two or fewer logical processors,
-        /// or total physical RAM is under 4 GiB. The first hit returns true and later checks are
-        /// skipped. A failed memory query only logs, and any exception yields false. The result is
-        /// recomputed and logged on every call. Example: 8 logical processors, no marker match and
+        /// Treats the machine as low-end if any one of three checks hits: the processor's brand name
+        /// (ProcessorNameString in the registry) contains one of the listed markers, there are two
+        /// or fewer logical processors, or total physical RAM is under 4 GiB. The first hit returns
+        /// true and later checks are skipped. A failed memory query only logs, and any exception
+        /// yields false. The result is recomputed and logged on every call. Example: 8 logical processors, no marker match and
         /// 3 GiB of RAM gives true through the memory check.
         /// </summary>
         private bool IsLowEndSystem()
         {
             try
             {
-                var processorId = Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? "";
+                var processorId = Registry.GetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString", null) as string ?? "";
 
-                // Case-insensitive substring match, so a marker anywhere in the identifier counts.
+                // Case-insensitive substring match, so a marker anywhere in the name counts.
                 foreach (var marker in new[] { "G2020", "Celeron", "Pentium", "Atom", "E1-", "E2-", "A4-", "A6-" })
                 {
                     if (processorId.Contains(marker, StringComparison.OrdinalIgnoreCase))
@@ -1902,8 +1902,7 @@ namespace NotaryRecorder
 
                 _settings = AppSettings.Load();
                 _currentVideoFolder = _settings.VideoFolder;
-                _selectedCameraId = _settings.SelectedCameraId;
-                _selectedMicId = _settings.SelectedMicId;
+                await LoadDeviceSettingsAsync();
                 _selectedQuality = AppSettings.StringToQuality(_settings.SelectedQuality);
 
                 ApplySettingsToUi();
