@@ -153,11 +153,11 @@ namespace NotaryRecorder
         }
 
         /// <summary>
-        /// Treats the machine as low-end if any one of three checks hits: the processor's brand name
-        /// (ProcessorNameString in the registry) contains one of the listed markers, there are two
-        /// or fewer logical processors, or total physical RAM is under 4 GiB. The first hit returns
-        /// true and later checks are skipped. A failed memory query only logs, and any exception
-        /// yields false. The result is recomputed and logged on every call. Example: 8 logical processors, no marker match and
+        /// Treats the machine as low-end if any one of three checks hits: the processor brand name in
+        /// the registry contains one of the listed markers, there are two or fewer logical processors,
+        /// or total physical RAM is under 4 GiB. The first hit returns true and later checks are
+        /// skipped. A failed memory query only logs, and any exception yields false. The result is
+        /// recomputed and logged on every call. Example: 8 logical processors, no marker match and
         /// 3 GiB of RAM gives true through the memory check.
         /// </summary>
         private bool IsLowEndSystem()
