@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Windows.Devices.Enumeration;
 using Windows.Media.MediaProperties;
-using VideoEncodingQualityEnum = Windows.Media.MediaProperties.VideoEncodingQuality;
 
 namespace NotaryRecorder;
 
@@ -255,11 +254,11 @@ public partial class DeviceSettingsWindow : Window
                 // Mirrors the XAML Tag values; a missing or unknown Tag gives Auto.
                 SelectedQuality = qualityString switch
                 {
-                    "Vga" => VideoEncodingQualityEnum.Vga,
-                    "HD720p" => VideoEncodingQualityEnum.HD720p,
-                    "HD1080p" => VideoEncodingQualityEnum.HD1080p,
-                    "Uhd2160p" => VideoEncodingQualityEnum.Uhd2160p,
-                    _ => VideoEncodingQualityEnum.Auto
+                    "Vga" => VideoEncodingQuality.Vga,
+                    "HD720p" => VideoEncodingQuality.HD720p,
+                    "HD1080p" => VideoEncodingQuality.HD1080p,
+                    "Uhd2160p" => VideoEncodingQuality.Uhd2160p,
+                    _ => VideoEncodingQuality.Auto
                 };
 
                 // The IsSelected item in the XAML can raise this handler while InitializeComponent
