@@ -265,9 +265,9 @@ public partial class DeviceSettingsWindow : Window
                 // is still building the window, before QualityStatus is assigned.
                 if (QualityStatus != null)
                 {
-                var content = item.Content?.ToString() ?? "خودکار";
-                QualityStatus.Text = $"⚙️ کیفیت: {content}";
-            }
+                    var content = item.Content?.ToString() ?? "خودکار";
+                    QualityStatus.Text = $"⚙️ کیفیت: {content}";
+                }
             }
         }
         catch (Exception ex)
