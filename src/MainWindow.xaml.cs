@@ -164,14 +164,14 @@ namespace NotaryRecorder
         {
             try
             {
-                var processorId = Registry.GetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString", null) as string ?? "";
+                var processorName = Registry.GetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString", null) as string ?? "";
 
                 // Case-insensitive substring match, so a marker anywhere in the name counts.
                 foreach (var marker in new[] { "G2020", "Celeron", "Pentium", "Atom", "E1-", "E2-", "A4-", "A6-" })
                 {
-                    if (processorId.Contains(marker, StringComparison.OrdinalIgnoreCase))
+                    if (processorName.Contains(marker, StringComparison.OrdinalIgnoreCase))
                     {
-                        Logger.Info("سیستم ضعیف تشخیص داده شد: " + processorId);
+                        Logger.Info("سیستم ضعیف تشخیص داده شد: " + processorName);
                         return true;
                     }
                 }
