@@ -1903,7 +1903,6 @@ namespace NotaryRecorder
                 _settings = AppSettings.Load();
                 _currentVideoFolder = _settings.VideoFolder;
                 await LoadDeviceSettingsAsync();
-                _selectedQuality = AppSettings.StringToQuality(_settings.SelectedQuality);
 
                 ApplySettingsToUi();
                 RefreshFilesList(null);
