@@ -251,15 +251,8 @@ public partial class DeviceSettingsWindow : Window
             if (QualityComboBox.SelectedItem is ComboBoxItem item)
             {
                 var qualityString = item.Tag?.ToString() ?? "Auto";
-                // Mirrors the XAML Tag values; a missing or unknown Tag gives Auto.
-                SelectedQuality = qualityString switch
-                {
-                    "Vga" => VideoEncodingQuality.Vga,
-                    "HD720p" => VideoEncodingQuality.HD720p,
-                    "HD1080p" => VideoEncodingQuality.HD1080p,
-                    "Uhd2160p" => VideoEncodingQuality.Uhd2160p,
-                    _ => VideoEncodingQuality.Auto
-                };
+                // Tags hold the stored quality texts; a missing or unknown Tag gives Auto.
+                SelectedQuality = AppSettings.StringToQuality(qualityString);
 
                 // The IsSelected item in the XAML can raise this handler while InitializeComponent
                 // is still building the window, before QualityStatus is assigned.
